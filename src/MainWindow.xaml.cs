@@ -387,7 +387,7 @@ public sealed partial class MainWindow : Window
 
     private void HelpOnboardingItem_Click(object sender, RoutedEventArgs e)
     {
-        _ = OnboardingFlow.RunAsync(ViewModel, force: true);
+        _ = OnboardingFlow.RunAsync(ViewModel, fromMenu: true);
     }
 
     private void HelpTroubleItem_Click(object sender, RoutedEventArgs e)

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Windows.ApplicationModel;
 using Windows.Management.Deployment;
+using PackageStatus = Windows.ApplicationModel.PackageStatus;
 
 namespace DeskProfiles.Services
 {

@@ -71,7 +71,7 @@ public static class GpuPreferenceService
         var targets = new List<string>();
         // Only one app target is added: the located executable wins, and claudeExePath is used
         // only when it is not found.
-        string chatGpt = ChatGptLocatorService.FindExe();
+        string chatGpt = new ChatGptLocatorService().Locate();
         if (!string.IsNullOrEmpty(chatGpt)) targets.Add(chatGpt);
         else if (!string.IsNullOrEmpty(claudeExePath)) targets.Add(claudeExePath);
         // The app's own executable is always included, so with no other target the list still has

@@ -383,7 +383,7 @@ public partial class LaunchService
             failure = new LaunchFailure
             {
                 Kind = needsRepair ? LaunchFailureKind.PackageNeedsRepair
-                     : isolationRefused ? LaunchFailureKind.IsolationRefused
+                     : isolationRefused ? LaunchFailureKind.IsolationNotApplied
                      : LaunchFailureKind.StartFailed,
                 Detail = exePath + "\r\npackage: " + package + "\r\n" +
                          (routeADetail != null ? routeADetail + "\r\n" : "") +
@@ -495,7 +495,7 @@ public partial class LaunchService
     string? RecordLaunchVersion(string profileId, Process process, string? probed = null)
     {
         string? version = null;
-        try { version = ChatGptLocatorService.VersionFromFullName(DescribeIdentity(process)); }
+        try { version = ChatGptLocatorService.VersionFromFolderName(DescribeIdentity(process)); }
         catch { }
 
         // Used when the process has no readable package identity, for example a direct start
@@ -725,7 +725,7 @@ public partial class LaunchService
         var outcome = new AumidOutcome();
         try
         {
-            outcome.Aumid = ChatGptLocatorService.GetAumid();
+            outcome.Aumid = ChatGptLocatorService.ResolveAumid();
             if (outcome.Aumid == null)
             {
                 outcome.Error = new InvalidOperationException("AUMID introuvable : ChatGPT n'est pas installé sous forme de paquet.");
@@ -1730,6 +1730,13 @@ public partial class LaunchService
 
         // A quoted value runs to the closing quote; an unquoted one runs to the next space or the
         // end of the line.
+        // An argument holding a space is quoted whole by ArgumentList (route B):
+        // "--user-data-dir=C:\Users\Jane Doe\…" runs to the quote that closes the argument.
+        if (index > 0 && cmdLine[index - 1] == '"')
+        {
+            int end = cmdLine.IndexOf('"', start);
+            return end < 0 ? null : cmdLine.Substring(start, end - start);
+        }
         if (cmdLine[start] == '"')
         {
             int close = cmdLine.IndexOf('"', start + 1);

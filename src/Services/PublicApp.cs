@@ -143,6 +143,14 @@ namespace DeskProfiles.Services
         /// </summary>
         public static volatile string? LastLine;
 
+        /// <summary>Build de développement (configuration Debug) : la télémétrie n'envoie rien.</summary>
+        public static bool IsDevBuildApp =>
+#if DEBUG
+            true;
+#else
+            false;
+#endif
+
         private static readonly TimeSpan RepeatWindow = TimeSpan.FromSeconds(60d);
         /// <summary>
         /// AsyncLocal makes suppression follow the current async flow only. Other threads logging
@@ -421,7 +429,7 @@ namespace DeskProfiles.Services
             sb.AppendLine($"détecté via : {via ?? "-"} · version={version ?? "?"}");
             AppPackageHealth health = ChatGptLocatorService.GetPackageHealth();
             sb.AppendLine($"paquet      : {health}");
-            sb.AppendLine($"aumid       : {ChatGptLocatorService.FindAumid() ?? "-"}");
+            sb.AppendLine($"aumid       : {ChatGptLocatorService.ResolveAumid() ?? "-"}");
             sb.AppendLine($"hkcu env    : {TransientUserEnvironment.DescribeForDiagnostics(new string[] { "CODEX_HOME", "CODEX_ELECTRON_USER_DATA_PATH" })}");
             string codexHome = LaunchService.GetDefaultCodexHome();
             sb.AppendLine($"compte déjà utilisé : CODEX_HOME={codexHome} (existe={Directory.Exists(codexHome)}, auth.json={DescribeFile(Path.Combine(codexHome, "auth.json"))})");

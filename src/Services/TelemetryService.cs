@@ -72,7 +72,7 @@ public sealed class TelemetryService
             catch { return "?"; }
         }
     }
-    private static string Arch => System.Runtime.InteropServices.RuntimeInformation
+    internal static string Arch => System.Runtime.InteropServices.RuntimeInformation
         .ProcessArchitecture.ToString().ToLowerInvariant();
     private static string OsBuild => Environment.OSVersion.Version.Build.ToString();
 

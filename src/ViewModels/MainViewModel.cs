@@ -1429,7 +1429,7 @@ public class MainViewModel : ObservableObject
             sb.AppendLine(
                 $"  · {(isDefault ? "[défaut] " : "")}{pvm.Name} " +
                 $"running={pvm.IsRunning} " +
-                $"route={(route is { } r ? LaunchService.A(r) : "-")} " +
+                $"route={(route is { } r ? LaunchService.RouteDiagLabel(r) : "-")} " +
                 $"signin={ProbeProfile(pvm)} " +
                 $"dir='{dir}'");
         }

@@ -264,7 +264,7 @@ internal static class ContactDialog
         body.Children.Add(fallback);
         // Runs after updateBar is set here; before this the click handlers see null and skip the
         // banner. The context uses the category selected when the dialog opened.
-        updateBar = UpdateBanner.Attach(body, context: "contact " + selected);
+        updateBar = UpdateBanner.Attach(body, 0, "contact " + selected);
         // Matches the click handler's rule for a dialog opened directly on the "idea" category,
         // which is never clicked.
         if (selected == "idea") updateBar.Visibility = Visibility.Collapsed;

@@ -206,7 +206,7 @@ public sealed class UninstallFeedbackWindow : Window
 
         var result = await ContactService.SendAsync(draft);
 
-        if (result.Status == ContactService.SendStatus.Sent)
+        if (result.Status == ContactService.SendStatus.Success)
         {
             DiagLog.Write(
                 $"désinstallation : retour envoyé (raison={reason}, diag={_attach.IsChecked == true})");
