@@ -110,7 +110,8 @@ public static class ContactService
 
     // XXXX-XXXX-XXXX-XXXX (groups of 4 to 8): the first group stays, the rest is masked.
     static readonly Regex LicenseKey = new(@"\b([A-Z0-9]{4,8})((?:-[A-Z0-9]{4,8}){3})\b", RegexOptions.IgnoreCase);
-    static readonly Regex UserFolder = new(@"(?i)\b([A-Z]:\\Users\\)[^\\\s""'<>|]+");
+    // The user's folder name runs to the next backslash (it may hold spaces), else to a blank.
+    static readonly Regex UserFolder = new(@"(?i)\b([A-Z]:\\Users\\)(?:[^\\\r\n""'<>|]+(?=\\)|[^\\\s""'<>|]+)");
     static readonly Regex EmailInText = new(@"[\w.+-]+@[\w-]+(?:\.[\w-]+)+");
     static readonly Regex Token = new(@"\beyJ[\w-]+\.[\w-]+\.[\w-]*|\bsk-[\w-]{16,}");
 

@@ -36,7 +36,7 @@ public static class CrashForensics
     {
         try
         {
-            _previousSession = DescribeMarker();
+            _previousSession = DescribeMarkerFile();
             var lines = File.Exists(MarkerFile) ? File.ReadAllLines(MarkerFile) : Array.Empty<string>();
             if (lines.Length > 0 && !lines.Contains(CleanLine))
             {
@@ -63,9 +63,10 @@ public static class CrashForensics
     }
 
     /// <summary>The last session as its marker tells it (before this one's, once started).</summary>
-    public static string DescribeMarker()
+    public static string DescribeMarker() => _previousSession ?? DescribeMarkerFile();
+
+    static string DescribeMarkerFile()
     {
-        if (_previousSession != null) return _previousSession;
         try
         {
             if (!File.Exists(MarkerFile)) return "aucune trace (premier démarrage)";

@@ -22,6 +22,8 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        // The application-data folder only resolves while it exists.
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));
     }
 
     /// <summary>Empties the private home, for a test that needs a first start.</summary>
@@ -29,6 +31,7 @@ internal static class TestEnvironment
     {
         foreach (var dir in Directory.GetDirectories(Home)) Directory.Delete(dir, true);
         foreach (var file in Directory.GetFiles(Home)) File.Delete(file);
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));
     }
 
     public static int FreePort()
