@@ -102,8 +102,19 @@ public sealed partial class ProfilesPage : Page
         DispatcherQueue.TryEnqueue(RefreshAll);
     }
 
+    // Un changement d'état notifie plusieurs propriétés d'un coup : une seule reconstruction.
+    private bool _profilesRefreshQueued;
+
     private void OnProfileChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-        => DispatcherQueue.TryEnqueue(RefreshProfiles);
+    {
+        if (_profilesRefreshQueued) return;
+        _profilesRefreshQueued = true;
+        DispatcherQueue.TryEnqueue(() =>
+        {
+            _profilesRefreshQueued = false;
+            RefreshProfiles();
+        });
+    }
 
     private void OnViewModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
@@ -510,17 +521,11 @@ public sealed partial class ProfilesPage : Page
         foreach (var orphan in ViewModel.OrphanInstances)
         {
             var adopt = Button(Loc.Get("AdoptOrphan"), Loc.Get("AdoptOrphanTooltip"), () => _ = AdoptAsync(orphan));
-            var row = new Grid { ColumnSpacing = 8 };
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            row.Children.Add(new TextBlock
+            OrphanList.Children.Add(Row(new TextBlock
             {
                 Text = $"pid {orphan.ProcessId} · {orphan.DataRoot ?? OrphanInfo.DefaultAccountText()}",
-                TextWrapping = TextWrapping.Wrap, FontSize = 12, VerticalAlignment = VerticalAlignment.Center
-            });
-            Grid.SetColumn(adopt, 1);
-            row.Children.Add(adopt);
-            OrphanList.Children.Add(row);
+                TextWrapping = TextWrapping.Wrap
+            }, adopt));
         }
         OrphanSection.Visibility = ViewModel.OrphanInstances.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -542,18 +547,11 @@ public sealed partial class ProfilesPage : Page
         foreach (var (path, owner) in ViewModel.GetAllProfileDataDirs())
         {
             var delete = Button(Loc.Get("Delete"), null, () => _ = DeleteDataDirAsync(path, owner));
-            var row = new Grid { ColumnSpacing = 8 };
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            row.Children.Add(new TextBlock
+            SessionsList.Children.Add(Row(new TextBlock
             {
                 Text = Path.GetFileName(path) + (owner != null ? " · " + owner : string.Empty),
-                FontSize = 12, VerticalAlignment = VerticalAlignment.Center,
                 Foreground = Res(owner != null ? "TextFillColorTertiaryBrush" : "TextFillColorPrimaryBrush")
-            });
-            Grid.SetColumn(delete, 1);
-            row.Children.Add(delete);
-            SessionsList.Children.Add(row);
+            }, delete));
         }
         SessionsSection.Visibility = SessionsList.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -627,6 +625,20 @@ public sealed partial class ProfilesPage : Page
         if (tooltip != null) ToolTipService.SetToolTip(b, tooltip);
         b.Click += (_, _) => click();
         return b;
+    }
+
+    /// <summary>Ligne d'une liste : un texte, et son bouton à droite.</summary>
+    private static Grid Row(TextBlock text, Button action)
+    {
+        text.FontSize = 12;
+        text.VerticalAlignment = VerticalAlignment.Center;
+        var row = new Grid { ColumnSpacing = 8 };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(action, 1);
+        row.Children.Add(text);
+        row.Children.Add(action);
+        return row;
     }
 
     private static Brush Res(string key) => (Brush)Application.Current.Resources[key];
