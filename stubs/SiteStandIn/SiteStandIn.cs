@@ -72,8 +72,7 @@ public sealed class SiteStandIn : IDisposable
                 Answer(ctx, 200, "text/plain", "ok");
                 break;
             case ("POST", "/v2/licenses/verify"):
-                Answer(ctx, 404, "application/json",
-                    "{\"success\":false,\"message\":\"That license does not exist for the provided product.\"}");
+                Answer(ctx, 404, "application/json", "{\"success\":false}");
                 break;
             default:
                 Answer(ctx, 404, "text/plain", "not found");

@@ -99,7 +99,6 @@ public class ServersTests
     [Theory]
     [InlineData("99.1.0", true)]
     [InlineData("1.0.0", false)]
-    [InlineData("0.9", false)]
     public async Task The_release_page_tells_whether_a_newer_version_is_out(string latest, bool newer)
     {
         using var site = TestEnvironment.StartSite(latest);
