@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Windows.ApplicationModel.DataTransfer;
-using Windows.System;
 
 namespace DeskProfiles.Views;
 
@@ -180,12 +179,6 @@ public sealed partial class ProfilesPage : Page
 
     private FrameworkElement BuildCard(ProfileViewModel pvm)
     {
-        var icon = new Border
-        {
-            Width = 40, Height = 40, CornerRadius = new CornerRadius(8), Background = pvm.IconBackground,
-            Child = new FontIcon { Glyph = pvm.IconGlyph, FontSize = 18, Foreground = pvm.IconForeground, FontFamily = new FontFamily("Segoe MDL2 Assets") }
-        };
-
         var title = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         title.Children.Add(new TextBlock { Text = pvm.Name, Style = (Style)Application.Current.Resources["BodyStrongTextBlockStyle"] });
         if (pvm.NeedsAttention)
@@ -231,21 +224,34 @@ public sealed partial class ProfilesPage : Page
         ToolTipService.SetToolTip(options, pvm.OptionsTooltip);
         buttons.Children.Add(options);
 
-        var grid = new Grid { ColumnSpacing = 12 };
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        Grid.SetColumn(text, 1);
-        Grid.SetColumn(buttons, 2);
-        grid.Children.Add(icon);
-        grid.Children.Add(text);
-        grid.Children.Add(buttons);
         return new Border
         {
             Padding = new Thickness(12), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1),
             Background = Res("CardBackgroundFillColorDefaultBrush"), BorderBrush = Res("CardStrokeColorDefaultBrush"),
-            Child = grid
+            Child = BadgeRow(ProfileBadge(pvm, 40, 18, 8), text, buttons, 12)
         };
+    }
+
+    /// <summary>Pastille d'un profil : son icône sur sa couleur (carte et palette).</summary>
+    internal static Border ProfileBadge(ProfileViewModel pvm, double size, double glyphSize, double cornerRadius) => new()
+    {
+        Width = size, Height = size, CornerRadius = new CornerRadius(cornerRadius), Background = pvm.IconBackground,
+        Child = new FontIcon { Glyph = pvm.IconGlyph, FontSize = glyphSize, Foreground = pvm.IconForeground, FontFamily = new FontFamily("Segoe MDL2 Assets") }
+    };
+
+    /// <summary>Pastille à gauche, texte étiré au milieu, et ce qui se tient à droite.</summary>
+    internal static Grid BadgeRow(FrameworkElement badge, FrameworkElement middle, FrameworkElement trailing, double spacing)
+    {
+        var grid = new Grid { ColumnSpacing = spacing };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(middle, 1);
+        Grid.SetColumn(trailing, 2);
+        grid.Children.Add(badge);
+        grid.Children.Add(middle);
+        grid.Children.Add(trailing);
+        return grid;
     }
 
     private MenuFlyout BuildOptions(ProfileViewModel pvm)
@@ -420,13 +426,7 @@ public sealed partial class ProfilesPage : Page
         capture.KeyDown += (_, ke) =>
         {
             ke.Handled = true;
-            if (ke.Key is VirtualKey.Control or VirtualKey.LeftControl or VirtualKey.RightControl or VirtualKey.Shift
-                or VirtualKey.LeftShift or VirtualKey.RightShift or VirtualKey.Menu or VirtualKey.LeftMenu
-                or VirtualKey.RightMenu or VirtualKey.LeftWindows or VirtualKey.RightWindows) return;
-            static bool IsDown(VirtualKey k) => Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(k)
-                .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-            uint m = (IsDown(VirtualKey.Menu) ? 1u : 0) | (IsDown(VirtualKey.Control) ? 2u : 0) | (IsDown(VirtualKey.Shift) ? 4u : 0)
-                   | (IsDown(VirtualKey.LeftWindows) || IsDown(VirtualKey.RightWindows) ? 8u : 0);
+            uint m = SettingsPage.HeldHotKeyModifiers(ke.Key);
             if (m == 0) return;
             mods = m;
             vkey = (uint)ke.Key;

@@ -401,27 +401,11 @@ public sealed partial class SettingsPage : Page
             // dialog from acting on keys such as Enter or Escape.
             ke.Handled = true;
             var key = ke.Key;
-            // When only a modifier key is pressed, nothing is captured. The combo is recorded only
-            // once a non-modifier key arrives with the modifiers held down.
-            if (key is VirtualKey.Control or VirtualKey.LeftControl or VirtualKey.RightControl
-                or VirtualKey.Shift  or VirtualKey.LeftShift  or VirtualKey.RightShift
-                or VirtualKey.Menu   or VirtualKey.LeftMenu   or VirtualKey.RightMenu
-                or VirtualKey.LeftWindows or VirtualKey.RightWindows) return;
-
-            // IsKeyDown plutôt que VirtualKeyModifiers flags : évite les bugs connus
-            static bool IsDown(VirtualKey k) =>
-                Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(k)
-                           .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-            bool ctrl  = IsDown(VirtualKey.Control);
-            bool shift = IsDown(VirtualKey.Shift);
-            bool alt   = IsDown(VirtualKey.Menu);
-            bool win   = IsDown(VirtualKey.LeftWindows) || IsDown(VirtualKey.RightWindows);
+            uint mods = HeldHotKeyModifiers(key);
             // A key with no modifier is ignored and leaves the previous capture as it was. A
             // global hotkey always needs at least one modifier here.
-            if (!ctrl && !shift && !alt && !win) return;
-            // The bits follow the Win32 MOD_* layout: Alt=1, Ctrl=2, Shift=4, Win=8. For example,
-            // Ctrl+Shift+K gives 2|4 = 6 with VKey 75.
-            capturedMods = (uint)((ctrl ? 2 : 0) | (shift ? 4 : 0) | (alt ? 1 : 0) | (win ? 8 : 0));
+            if (mods == 0) return;
+            capturedMods = mods;
             capturedVKey = (uint)key;
 
             var formatted = HotKeyService.FormatHotKey(capturedMods, capturedVKey);
@@ -538,6 +522,32 @@ public sealed partial class SettingsPage : Page
         {
             ImportFeedback.IsOpen = false;
         }
+    }
+
+    /// <summary>
+    /// Modifiers held with <paramref name="key"/>, as Win32 MOD_* bits; 0 when the key is itself a
+    /// modifier or none is held. Shared with the profile hotkey dialog (ProfilesPage).
+    /// </summary>
+    internal static uint HeldHotKeyModifiers(VirtualKey key)
+    {
+        // When only a modifier key is pressed, nothing is captured. The combo is recorded only
+        // once a non-modifier key arrives with the modifiers held down.
+        if (key is VirtualKey.Control or VirtualKey.LeftControl or VirtualKey.RightControl
+            or VirtualKey.Shift  or VirtualKey.LeftShift  or VirtualKey.RightShift
+            or VirtualKey.Menu   or VirtualKey.LeftMenu   or VirtualKey.RightMenu
+            or VirtualKey.LeftWindows or VirtualKey.RightWindows) return 0;
+
+        // IsKeyDown plutôt que VirtualKeyModifiers flags : évite les bugs connus
+        static bool IsDown(VirtualKey k) =>
+            Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(k)
+                       .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+        bool ctrl  = IsDown(VirtualKey.Control);
+        bool shift = IsDown(VirtualKey.Shift);
+        bool alt   = IsDown(VirtualKey.Menu);
+        bool win   = IsDown(VirtualKey.LeftWindows) || IsDown(VirtualKey.RightWindows);
+        // The bits follow the Win32 MOD_* layout: Alt=1, Ctrl=2, Shift=4, Win=8. For example,
+        // Ctrl+Shift+K gives 2|4 = 6 with VKey 75.
+        return (uint)((ctrl ? 2 : 0) | (shift ? 4 : 0) | (alt ? 1 : 0) | (win ? 8 : 0));
     }
 
     private async void ExportBtn_Click(object sender, RoutedEventArgs e)

@@ -79,31 +79,14 @@ public sealed class SwitcherWindow : Window
 
     private static FrameworkElement Row(ProfileViewModel pvm)
     {
-        var icon = new Border
-        {
-            Width = 28, Height = 28, CornerRadius = new CornerRadius(6),
-            Background = pvm.IconBackground,
-            Child = new FontIcon
-            {
-                Glyph = pvm.IconGlyph, FontSize = 14, Foreground = pvm.IconForeground,
-                FontFamily = new FontFamily("Segoe MDL2 Assets")
-            }
-        };
         var name = new TextBlock { Text = pvm.Name, VerticalAlignment = VerticalAlignment.Center };
         var status = new TextBlock
         {
             Text = pvm.StatusLabel, VerticalAlignment = VerticalAlignment.Center,
             Foreground = (Brush)Application.Current.Resources[pvm.IsRunning ? "AccentTextFillColorPrimaryBrush" : "TextFillColorTertiaryBrush"]
         };
-        var row = new Grid { ColumnSpacing = 10, Tag = pvm };
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        Grid.SetColumn(name, 1);
-        Grid.SetColumn(status, 2);
-        row.Children.Add(icon);
-        row.Children.Add(name);
-        row.Children.Add(status);
+        var row = ProfilesPage.BadgeRow(ProfilesPage.ProfileBadge(pvm, 28, 14, 6), name, status, 10);
+        row.Tag = pvm;
         return row;
     }
 
