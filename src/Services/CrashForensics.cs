@@ -36,9 +36,9 @@ public static class CrashForensics
     {
         try
         {
-            _previousSession = DescribeMarkerFile();
-            var lines = File.Exists(MarkerFile) ? File.ReadAllLines(MarkerFile) : Array.Empty<string>();
-            if (lines.Length > 0 && !lines.Contains(CleanLine))
+            var lines = File.Exists(MarkerFile) ? File.ReadAllLines(MarkerFile) : null;
+            _previousSession = Describe(lines);
+            if (lines is { Length: > 0 } && !lines.Contains(CleanLine))
             {
                 DiagLog.Write("session précédente terminée SANS sortie propre (plantage, gel ou arrêt forcé) : " + string.Join(" ", lines));
                 DateTime since = File.GetLastWriteTime(MarkerFile).AddDays(-1);
@@ -67,14 +67,16 @@ public static class CrashForensics
 
     static string DescribeMarkerFile()
     {
-        try
-        {
-            if (!File.Exists(MarkerFile)) return "aucune trace (premier démarrage)";
-            var lines = File.ReadAllLines(MarkerFile);
-            string facts = string.Join(" ", lines.Where(l => l != CleanLine));
-            return facts + (lines.Contains(CleanLine) ? " → fin propre" : " → fin NON propre (plantage, gel ou arrêt forcé)");
-        }
+        try { return Describe(File.Exists(MarkerFile) ? File.ReadAllLines(MarkerFile) : null); }
         catch (Exception ex) { return "illisible (" + ex.GetType().Name + ")"; }
+    }
+
+    /// <summary>Lines of a marker (null: no marker) as a verdict.</summary>
+    static string Describe(string[]? lines)
+    {
+        if (lines == null) return "aucune trace (premier démarrage)";
+        string facts = string.Join(" ", lines.Where(l => l != CleanLine));
+        return facts + (lines.Contains(CleanLine) ? " → fin propre" : " → fin NON propre (plantage, gel ou arrêt forcé)");
     }
 
     public static string Shorten(string line)

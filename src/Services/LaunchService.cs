@@ -1728,8 +1728,6 @@ public partial class LaunchService
         if (start >= cmdLine.Length)
             return null;
 
-        // A quoted value runs to the closing quote; an unquoted one runs to the next space or the
-        // end of the line.
         // An argument holding a space is quoted whole by ArgumentList (route B):
         // "--user-data-dir=C:\Users\Jane Doe\…" runs to the quote that closes the argument.
         if (index > 0 && cmdLine[index - 1] == '"')
@@ -1737,6 +1735,8 @@ public partial class LaunchService
             int end = cmdLine.IndexOf('"', start);
             return end < 0 ? null : cmdLine.Substring(start, end - start);
         }
+        // A quoted value runs to the closing quote; an unquoted one runs to the next space or the
+        // end of the line.
         if (cmdLine[start] == '"')
         {
             int close = cmdLine.IndexOf('"', start + 1);
