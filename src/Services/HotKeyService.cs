@@ -209,7 +209,7 @@ public bool IsHotKeyAvailable(uint modifiers, uint vkey)
     }
 
     /// <summary>
-    /// Garde-fou des raccourcis GLOBAUX : Ctrl+lettre/chiffre, Alt+lettre/chiffre
+    /// Garde-fou des raccourcis GLOBAUX : lettre/chiffre seul, Ctrl+lettre/chiffre, Alt+lettre/chiffre
     /// et Shift+touche captureraient une frappe ordinaire partout dans Windows
     /// tant que le raccourci existe — rejetés.
     /// </summary>
@@ -220,8 +220,8 @@ public bool IsHotKeyAvailable(uint modifiers, uint vkey)
         // 0x41 to 0x5A are A to Z and 0x30 to 0x39 are 0 to 9; for these keys the virtual-key code
         // equals the ASCII code.
         bool isText = (vkey is >= 0x41 and <= 0x5A) || (vkey >= 0x30 && vkey <= 0x39);
-        // Ctrl+(lettre|chiffre) : rejeté.
-        if (normalized == MOD_CONTROL && isText) return false;
+        // (rien|Ctrl)+(lettre|chiffre) : rejeté.
+        if ((normalized == 0 || normalized == MOD_CONTROL) && isText) return false;
         // Alt+(lettre|chiffre) : sert déjà aux menus Windows, rejeté.
         if (normalized == MOD_ALT && isText) return false;
         // Shift seul + touche : rejeté.
@@ -283,11 +283,16 @@ public static (uint mods, uint vkey) ParseHotKey(string text)
                 default:
                     // Only ASCII letters map to valid codes; an accented letter passes IsLetter
                     // but gives an unusable vkey.
-                    if (part.Length == 1 && char.IsLetter(part[0])) vkey = char.ToUpper(part[0]);
+                    if (part.Length == 1 && char.IsLetter(part[0])) vkey = char.ToUpperInvariant(part[0]);
                     else if (part.Length == 1 && char.IsDigit(part[0])) vkey = (uint)('0' + (part[0] - '0'));
                     else if (part.StartsWith("F", StringComparison.OrdinalIgnoreCase) && int.TryParse(part[1..], out int f) && f is >= 1 and <= 12) vkey = (uint)(0x70 + f - 1);
                     else if (part.Equals("SPACE", StringComparison.OrdinalIgnoreCase)) vkey = 0x20;
                     else if (part == "`") vkey = 0xC0;
+                    // Any other key is read back from the name FormatHotKey gave it (system key
+                    // name, or hex such as 0x2D).
+                    else
+                        for (uint v = 1; v < 0xFF; v++)
+                            if (HumanKeyName(v).Equals(part, StringComparison.OrdinalIgnoreCase)) { vkey = v; break; }
                     break;
             }
         }

@@ -30,11 +30,13 @@ public class ProfileService
             {
                 var json = File.ReadAllText(ProfileFile);
                 // A null or unreadable file yields an empty list rather than an exception; the
-                // default profile is then recreated and saved, overwriting the bad file.
+                // default profile is then recreated and saved, overwriting the bad file, which is
+                // first copied to profiles.json.bak so its profiles are not lost.
                 profiles = JsonSerializer.Deserialize<List<Profile>>(json) ?? new();
             }
             catch
             {
+                try { File.Copy(ProfileFile, ProfileFile + ".bak", true); } catch { }
                 profiles = new();
             }
         }

@@ -40,6 +40,13 @@ public class ProfileTests
         // Stored and read back, with the same ids.
         var again = Fresh();
         Assert.Equal(service.Profiles.Select(p => (p.Id, p.Name, p.DataRoot)), again.Profiles.Select(p => (p.Id, p.Name, p.DataRoot)));
+
+        // A file caught half written is kept aside before the default profile replaces it.
+        var file = Path.Combine(TestEnvironment.Home, ".config", "DeskProfiles", "profiles.json");
+        var half = File.ReadAllText(file)[..60];
+        File.WriteAllText(file, half);
+        Assert.Single(Fresh().Profiles);
+        Assert.Equal(half, File.ReadAllText(file + ".bak"));
     }
 
     [Fact]
@@ -61,6 +68,18 @@ public class ProfileTests
         service.Remove(p.Id);
         Assert.Contains(root, service.GetOrphanDataDirs());
         Assert.True(Directory.Exists(root));
+    }
+
+    [Fact]
+    public void A_global_hotkey_needs_a_modifier_and_its_text_reads_back_the_same_key()
+    {
+        Assert.False(HotKeyService.IsSafeGlobalHotKey(0, 'A'));
+        Assert.False(HotKeyService.IsSafeGlobalHotKey(HotKeyService.MOD_CONTROL, '5'));
+        Assert.True(HotKeyService.IsSafeGlobalHotKey(HotKeyService.MOD_CONTROL | HotKeyService.MOD_ALT, 'A'));
+
+        // Insert (0x2D) is named by the system, or in hex where it has no name.
+        uint mods = HotKeyService.MOD_CONTROL | HotKeyService.MOD_SHIFT;
+        Assert.Equal((mods, 0x2Du), HotKeyService.ParseHotKey(HotKeyService.FormatHotKey(mods, 0x2D)));
     }
 
     [Theory]
