@@ -111,7 +111,7 @@ namespace DeskProfiles.Services
         public static AppPackageHealth GetPackageHealth()
         {
             Package pkg;
-            try { pkg = FindPackagesForInstaller(); }
+            try { pkg = FindPackagesForInstaller(rethrow: true); }
             catch { return new AppPackageHealth { Found = false, Status = "probe-failed" }; }
             if (pkg == null) return new AppPackageHealth { Found = false, Status = "not-found" };
 
@@ -199,11 +199,11 @@ namespace DeskProfiles.Services
 
         // =====================================================================================
         /// <summary>Highest-versioned app package visible to the current user, or <c>null</c> if absent.</summary>
-        private static Package FindPackagesForInstaller()
+        private static Package FindPackagesForInstaller(bool rethrow = false)
         {
             try
             {
-                var ordered = FindAllPackages(new PackageManager())
+                var ordered = FindAllPackages(new PackageManager(), rethrow)
                     .Where(IsChatGptPackage)
                     .OrderByDescending(p => p.Id.Version.Major)
                     .ThenByDescending(p => p.Id.Version.Minor)
@@ -211,20 +211,21 @@ namespace DeskProfiles.Services
                     .ThenByDescending(p => p.Id.Version.Revision);
                 return ordered.FirstOrDefault();
             }
-            catch { return null; }
+            // The health probe asks for the failure, so it reads "probe-failed" and not "not-found".
+            catch when (!rethrow) { return null; }
         }
 
         /// <summary>All packages of the current user, falling back to all packages, then to none.</summary>
-        private static IEnumerable<Package> FindAllPackages(PackageManager pm)
+        private static IEnumerable<Package> FindAllPackages(PackageManager pm, bool rethrow)
         {
             // An empty user security id means the current user. If that query throws, all packages
             // are listed, and if that throws too the result is an empty list, so the caller gets
-            // null.
+            // null (or, with rethrow, the failure).
             try { return pm.FindPackagesForUser(string.Empty); }
             catch
             {
                 try { return pm.FindPackages(); }
-                catch { return Enumerable.Empty<Package>(); }
+                catch when (!rethrow) { return Enumerable.Empty<Package>(); }
             }
         }
 
@@ -589,8 +590,17 @@ namespace DeskProfiles.Services
         {
             try { updatePollTimer?.Dispose(); } catch { }
             updatePollTimer = null;
-            // The field is only cleared here; the catalogue handlers are not detached, so events
-            // that are already queued can still reach this instance.
+            // The catalogue handlers are detached, so the catalogue no longer holds this instance.
+            try
+            {
+                if (packageCatalog != null)
+                {
+                    packageCatalog.PackageInstalling -= OnPackageInstalling;
+                    packageCatalog.PackageUpdating -= OnPackageUpdating;
+                    packageCatalog.PackageUninstalling -= OnPackageUninstalling;
+                }
+            }
+            catch { }
             packageCatalog = null;
         }
     }

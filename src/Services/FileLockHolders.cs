@@ -62,12 +62,11 @@ public static class FileLockHolders
                     buf = new RM_PROCESS_INFO[needed];
                 }
                 // A null buf means the first call succeeded with zero entries, so nothing holds a
-                // lock.
-                if (buf is null) return Array.Empty<string>();
+                // lock; a non-zero rc means the last buffer was never filled.
+                if (buf is null || rc != 0) return Array.Empty<string>();
 
                 var names = new List<string>();
-                // Count is bounded by buf.Length as well, because count can exceed the buffer when
-                // the loop ends on a non-zero rc.
+                // Count is bounded by buf.Length as well, so no entry past the buffer is read.
                 for (int i = 0; i < (int)count && i < buf.Length; i++)
                 {
                     int pid = buf[i].Process.ProcessId;

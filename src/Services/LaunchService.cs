@@ -915,9 +915,9 @@ public partial class LaunchService
             StatusChanged?.Invoke(profileId, false);
         }
 
-        // The launch version is dropped on every exit, tracked or not, so a later launch always
-        // records its own version.
-        string? versionAtLaunch = _launchVersions.TryRemove(profileId, out var v) ? v : null;
+        // The launch version is dropped only when this exact instance was tracked; an instance
+        // replaced by a relaunch leaves the newer one's version, and every launch records its own.
+        string? versionAtLaunch = wasTracked && _launchVersions.TryRemove(profileId, out var v) ? v : null;
         if (intentional || !wasTracked)
             return;
 
@@ -1615,6 +1615,9 @@ public partial class LaunchService
             _processes[profile.Id] = process;
             _profileNames[profile.Id] = profile.Name;
             _profilesById[profile.Id] = profile;
+            // An orphan always runs with its own --user-data-dir, recorded as the HKCU route as on
+            // reconnect.
+            _launchRoutes[profile.Id] = LaunchRoute.AumidHkcu;
             var version = RecordLaunchVersion(profile.Id, process);
             DiagLog.Write($"adopt profile='{profile.Name}' pid={processId} version={version ?? "?"} (orphelin adopté)");
 

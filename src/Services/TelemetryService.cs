@@ -177,8 +177,9 @@ public sealed class TelemetryService
                 if (kv.Value > 0 && !MarkerSet(kv.Key))
                     MarkerSetDo(kv.Key);
         }
-        // First launch on this machine after a fresh install: reported once.
-        if (firstRun && freshInstall)
+        // First launch on this machine after a fresh install: reported once. With telemetry off,
+        // Track would return without saving, so the first-seen state is saved below instead.
+        if (firstRun && freshInstall && enabled())
         {
             Track("app_first_run", new()
             {
@@ -268,6 +269,7 @@ public sealed class TelemetryService
 
     private async Task LoopAsync()
     {
+        bool emptied = false;
         try
         {
             // The endpoint is read once per loop. A null endpoint (dev build with no override)
@@ -279,6 +281,7 @@ public sealed class TelemetryService
                 // Events go out strictly oldest first. The head is only peeked here and is removed
                 // after the outcome is known, so a crash mid-send leaves it queued.
                 lock (gate) batch = state.Pending.Count > 0 ? state.Pending[0] : null;
+                emptied = batch is null;
                 if (batch is null || !enabled() || url is null) return;
 
                 var outcome = await SendAsync(url, batch);
@@ -301,7 +304,13 @@ public sealed class TelemetryService
             }
         }
         catch { }
-        finally { Interlocked.Exchange(ref flushing, 0); }
+        finally
+        {
+            Interlocked.Exchange(ref flushing, 0);
+            // An event queued after the queue was found empty, but before the flag was cleared,
+            // saw this loop still running and returned: it is sent now.
+            if (emptied && PendingCount > 0) Flush();
+        }
     }
 
     private enum SendResult { Sent, Drop, Retry }

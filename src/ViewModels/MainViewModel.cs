@@ -442,6 +442,7 @@ public class MainViewModel : ObservableObject
         // again as an orphan.
         _profiles.Remove(pvm.Profile.Id);
         Profiles.Remove(pvm);
+        pvm.Release();
         // Orphelin : le dossier reste sur le disque, l'utilisateur peut le récupérer.
         if (detached is { } d)
         {
@@ -551,6 +552,9 @@ public class MainViewModel : ObservableObject
         if (vkey != 0 && !_hotKeys.Register(pvm.Profile.Id, modifiers, vkey))
         {
             DiagLog.Write($"raccourci profil '{pvm.Name}' mod=0x{modifiers:X} vk=0x{vkey:X} → CONFLIT");
+            // L'ancien raccourci, toujours enregistré dans le profil, est rétabli.
+            if (pvm.Profile.HotKeyVKey != 0)
+                _hotKeys.Register(pvm.Profile.Id, pvm.Profile.HotKeyModifiers, pvm.Profile.HotKeyVKey);
             return false;
         }
         DiagLog.Write($"raccourci profil '{pvm.Name}' mod=0x{modifiers:X} vk=0x{vkey:X} → {(vkey == 0 ? "retiré" : "enregistré")}");

@@ -207,15 +207,16 @@ public class ProfileViewModel : ObservableObject
     public ProfileViewModel(Profile profile)
     {
         Profile = profile;
-        // The static event keeps a reference to this instance and nothing shown unsubscribes, so a
-        // discarded view model still receives language changes.
+        // The static event keeps a reference to this instance until Release unsubscribes it.
         Loc.LanguageChanged += OnLangChanged;
     }
 
+    /// <summary>Unsubscribes from language changes once the profile leaves the list.</summary>
+    public void Release() => Loc.LanguageChanged -= OnLangChanged;
+
     /// <summary>
     /// Every Loc-backed label raises here. A new localized property must be added to this list or
-    /// it keeps the old language until something else re-notifies it. SignInWarningLabel is read
-    /// from Loc but is not listed.
+    /// it keeps the old language until something else re-notifies it.
     /// </summary>
     private void OnLangChanged()
     {
@@ -237,6 +238,7 @@ public class ProfileViewModel : ObservableObject
         Notify(nameof(OptHelpLabel));
         Notify(nameof(RenameLabel));
         Notify(nameof(EditLabel));
+        Notify(nameof(SignInWarningLabel));
     }
 
     /// <summary>

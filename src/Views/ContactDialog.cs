@@ -352,7 +352,7 @@ internal static class ContactDialog
                 ContactService.SendStatus.Timeout => Loc.Get("ContactFailTimeout"),
                 ContactService.SendStatus.Unavailable => Loc.Get("ContactFailUnavailable"),
                 ContactService.SendStatus.Rejected => string.Format(Loc.Get("ContactFailRejected"), r.Detail ?? "?"),
-                ContactService.SendStatus.ServerError => string.Format(Loc.Get("ContactFailRejected"), r.Detail ?? "?"),
+                ContactService.SendStatus.ServerError => string.Format(Loc.Get("ContactFailServer"), r.Detail ?? "?"),
                 _ => Loc.Get("ContactFailNetwork")
             };
             status.IsOpen = true;

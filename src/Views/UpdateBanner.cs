@@ -33,10 +33,10 @@ internal static class UpdateBanner
         // A failed check is treated like "no update": the bar stays closed.
         try { result = await ReleasePage.CheckAsync(context); } catch { return; }
         if (!result.Ok || !result.Newer) return;
-        // Filling a bar that is not in the tree yet waits for Loaded; the IsOpen test stops a
-        // second fill if Loaded fires again after the bar is shown.
+        // Filling a bar that is not in the tree yet waits for Loaded; the ActionButton test stops a
+        // second fill if Loaded fires again after the bar is shown, even once the user closed it.
         if (bar.IsLoaded) Show(bar, result, context);
-        else bar.Loaded += (_, _) => { if (!bar.IsOpen) Show(bar, result, context); };
+        else bar.Loaded += (_, _) => { if (bar.ActionButton == null) Show(bar, result, context); };
     }
 
     private static void Show(InfoBar bar, ReleasePage.VersionCheck result, string context)
