@@ -164,8 +164,8 @@ public sealed partial class MainWindow : Window
         // inset of 138 px gives 92, so the right padding is 100. Before the header has a XamlRoot,
         // a scale of 1.0 is assumed.
         double scale = HeaderGrid.XamlRoot?.RasterizationScale ?? 1.0;
-        double riftoverRight = _appWindow.TitleBar.RightInset / scale;
-        HeaderGrid.Padding = new Thickness(16, 10, riftoverRight + 8, 10);
+        double rightInset = _appWindow.TitleBar.RightInset / scale;
+        HeaderGrid.Padding = new Thickness(16, 10, rightInset + 8, 10);
     }
 
     // ---- Navigation ----
@@ -502,5 +502,5 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// These are the wParam values of WM_SETICON: 0 selects the small icon and 1 the big one.
     /// </summary>
-    private static readonly nint ICON_SMALL = (nint)0, ICON_BIG = (nint)1;
+    private static readonly nint ICON_SMALL = 0, ICON_BIG = 1;
 }
