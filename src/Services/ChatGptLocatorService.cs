@@ -111,7 +111,7 @@ namespace DeskProfiles.Services
         public static AppPackageHealth GetPackageHealth()
         {
             Package pkg;
-            try { pkg = FindPackagesForInstaller(rethrow: true); }
+            try { pkg = FindAppPackage(rethrow: true); }
             catch { return new AppPackageHealth { Found = false, Status = "probe-failed" }; }
             if (pkg == null) return new AppPackageHealth { Found = false, Status = "not-found" };
 
@@ -199,7 +199,7 @@ namespace DeskProfiles.Services
 
         // =====================================================================================
         /// <summary>Highest-versioned app package visible to the current user, or <c>null</c> if absent.</summary>
-        private static Package FindPackagesForInstaller(bool rethrow = false)
+        private static Package FindAppPackage(bool rethrow = false)
         {
             try
             {
@@ -300,7 +300,7 @@ namespace DeskProfiles.Services
         /// <summary>Family name of the installed package, or <c>null</c>.</summary>
         internal static string ReadPackageFamilyName()
         {
-            try { return FindPackagesForInstaller()?.Id.FamilyName; }
+            try { return FindAppPackage()?.Id.FamilyName; }
             catch { return null; }
         }
 
@@ -309,7 +309,7 @@ namespace DeskProfiles.Services
         {
             try
             {
-                Package pkg = FindPackagesForInstaller();
+                Package pkg = FindAppPackage();
                 if (pkg == null) return null;
                 string dir = PackageInstalledPath(pkg);
                 string appId = dir == null ? null : ReadApplicationDeclaration(dir).id;
@@ -325,7 +325,7 @@ namespace DeskProfiles.Services
         // ==========================================
         private static string LocateViaPackageManager()
         {
-            Package latest = FindPackagesForInstaller();
+            Package latest = FindAppPackage();
             return latest == null ? null : LocateExecutableInPackage(PackageInstalledPath(latest));
         }
 
@@ -347,13 +347,12 @@ namespace DeskProfiles.Services
                 // cannot be parsed count as 0.0 and come last. Ties are broken by name in
                 // descending order. The first folder that holds an executable wins, so a newer
                 // folder without one falls back to an older one.
-                string dir = Directory.GetDirectories(root)
+                return Directory.GetDirectories(root)
                     .Where(d => IsChatGptPackageFolder(Path.GetFileName(d)))
                     .OrderByDescending(d => PackageFolderVersion(Path.GetFileName(d)))
                     .ThenByDescending(d => d, StringComparer.OrdinalIgnoreCase)
                     .Select(LocateExecutableInPackage)
                     .FirstOrDefault(exe => exe != null);
-                return dir;
             }
             catch { return null; }
         }

@@ -66,14 +66,14 @@ public static class GpuPreferenceService
         return count;
     }
 
-    public static IReadOnlyList<string> GetTargets(string claudeExePath)
+    public static IReadOnlyList<string> GetTargets(string appExePath)
     {
         var targets = new List<string>();
-        // Only one app target is added: the located executable wins, and claudeExePath is used
+        // Only one app target is added: the located executable wins, and appExePath is used
         // only when it is not found.
         string chatGpt = new ChatGptLocatorService().Locate();
         if (!string.IsNullOrEmpty(chatGpt)) targets.Add(chatGpt);
-        else if (!string.IsNullOrEmpty(claudeExePath)) targets.Add(claudeExePath);
+        else if (!string.IsNullOrEmpty(appExePath)) targets.Add(appExePath);
         // The app's own executable is always included, so with no other target the list still has
         // one entry.
         string? self = Environment.ProcessPath;
@@ -127,7 +127,7 @@ public static class GpuPreferenceService
         {
             if (!IsRelevant())
                 return "machine non concernée (fixe ou mono-GPU)";
-            // With no path passed, the Claude fallback never applies, and the count reflects only
+            // With no path passed, the path fallback never applies, and the count reflects only
             // what can be located.
             var targets = GetTargets(null);
             return $"portable multi-GPU, préférence iGPU = {IsApplied(targets)} " +

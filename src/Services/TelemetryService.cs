@@ -92,7 +92,7 @@ public sealed class TelemetryService
         }
         catch { return false; }
     }
-    private static void MarkerSetDo(string name)
+    private static void SetMarker(string name)
     {
         try
         {
@@ -175,7 +175,7 @@ public sealed class TelemetryService
             // Backfill markers from counters kept locally by earlier builds.
             foreach (var kv in state.Counts)
                 if (kv.Value > 0 && !MarkerSet(kv.Key))
-                    MarkerSetDo(kv.Key);
+                    SetMarker(kv.Key);
         }
         // First launch on this machine after a fresh install: reported once. With telemetry off,
         // Track would return without saving, so the first-seen state is saved below instead.
@@ -233,7 +233,7 @@ public sealed class TelemetryService
                         if (reported && n == 1) DiagLog.Write($"telemetry skipped {name} (témoin d'une installation antérieure)");
                         return;
                     }
-                    MarkerSetDo(name);
+                    SetMarker(name);
                 }
                 state.Pending.Add(e);
                 while (state.Pending.Count > MaxPending) state.Pending.RemoveAt(0);
@@ -277,24 +277,24 @@ public sealed class TelemetryService
             var url = Endpoint;
             while (true)
             {
-                Event? batch;
+                Event? head;
                 // Events go out strictly oldest first. The head is only peeked here and is removed
                 // after the outcome is known, so a crash mid-send leaves it queued.
-                lock (gate) batch = state.Pending.Count > 0 ? state.Pending[0] : null;
-                emptied = batch is null;
-                if (batch is null || !enabled() || url is null) return;
+                lock (gate) head = state.Pending.Count > 0 ? state.Pending[0] : null;
+                emptied = head is null;
+                if (head is null || !enabled() || url is null) return;
 
-                var outcome = await SendAsync(url, batch);
+                var outcome = await SendAsync(url, head);
                 lock (gate)
                 {
                     if (outcome == SendResult.Retry)
                     {
-                        batch.Attempts++;
+                        head.Attempts++;
                         // Attempts is saved with the queue, so the limit counts across launches.
                         // An event that fails five times in a row is dropped on the fifth failure.
-                        if (batch.Attempts >= MaxRetries) state.Pending.Remove(batch);
+                        if (head.Attempts >= MaxRetries) state.Pending.Remove(head);
                     }
-                    else state.Pending.Remove(batch);
+                    else state.Pending.Remove(head);
                     Save();
                 }
                 // A retryable failure ends the loop instead of moving on, so an unreachable
