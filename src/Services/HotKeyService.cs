@@ -119,8 +119,8 @@ public int LastRegisterError { get; private set; }
                 int id = m.wParam.ToInt32();
                 // The dictionaries are touched only on this thread, through queued jobs, so they
                 // need no lock.
-                if (_idToProfile.TryGetValue(id, out string? pid) && pid is not null)
-                    HotKeyTriggered?.Invoke(pid);
+                if (_idToProfile.TryGetValue(id, out string? profileId) && profileId is not null)
+                    HotKeyTriggered?.Invoke(profileId);
             }
             else if (m.message == WM_LOOP_WORK)
             {
@@ -284,7 +284,7 @@ public static (uint mods, uint vkey) ParseHotKey(string text)
                     // Only ASCII letters map to valid codes; an accented letter passes IsLetter
                     // but gives an unusable vkey.
                     if (part.Length == 1 && char.IsLetter(part[0])) vkey = char.ToUpperInvariant(part[0]);
-                    else if (part.Length == 1 && char.IsDigit(part[0])) vkey = (uint)('0' + (part[0] - '0'));
+                    else if (part.Length == 1 && char.IsDigit(part[0])) vkey = part[0];
                     else if (part.StartsWith("F", StringComparison.OrdinalIgnoreCase) && int.TryParse(part[1..], out int f) && f is >= 1 and <= 12) vkey = (uint)(0x70 + f - 1);
                     else if (part.Equals("SPACE", StringComparison.OrdinalIgnoreCase)) vkey = 0x20;
                     else if (part == "`") vkey = 0xC0;

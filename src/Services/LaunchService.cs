@@ -168,7 +168,7 @@ public partial class LaunchService
 
     static bool HasExitedSafe(Process p)
     {
-        try { return p.HasExited; } catch { return true; /* RACE-AGE-SAFE:V1: Process handle already closed */ }
+        try { return p.HasExited; } catch { return true; /* Process handle already closed */ }
     }
 
     /// <summary>
@@ -180,7 +180,7 @@ public partial class LaunchService
         foreach (var kvp in _processes)
         {
             try { if (!kvp.Value.HasExited && kvp.Value.Id == pid) return kvp.Key; }
-            catch { }/* RACE-AGE-SAFE:V1: Process handle already closed */
+            catch { }/* Process handle already closed */
         }
         return null;
     }
@@ -247,7 +247,7 @@ public partial class LaunchService
         {
             // Let the previous instance go before starting a new one.
             try { oldProcess.WaitForExit(3000); }
-            catch { }/* RACE-AGE-SAFE:V1: handle closed during wait */
+            catch { }/* handle closed during wait */
         }
 
         // The default profile is ChatGPT's own data: plain AUMID launch, no profile
@@ -274,7 +274,7 @@ public partial class LaunchService
         }
 
         var env = BuildProfileEnv(p);
-        string chromiumDir = "--user-data-dir=\"" + p.ChromiumDir + "\"";
+        string userDataDirArg = "--user-data-dir=\"" + p.ChromiumDir + "\"";
         // Snapshot before the launch: route A's disk check compares against it.
         var codexHomeBefore = CodexHomeSnapshot.Capture(p.CodexHome);
         string? routeADetail = null;
@@ -286,7 +286,7 @@ public partial class LaunchService
             return LaunchViaB(p, exePath, env, health, isRetry, false, "voie A sautée (harnais)", out failure);
         }
 
-        var aOutcome = LaunchViaAumid(chromiumDir, env);
+        var aOutcome = LaunchViaAumid(userDataDirArg, env);
 
         // No error and no PID means activation succeeded without reporting a process, so the
         // instance is searched by its user-data dir for up to 5 s.

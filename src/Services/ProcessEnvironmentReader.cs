@@ -111,8 +111,8 @@ public static class ProcessEnvironmentReader
             // Example: a reported size of 0 or 2 MB falls back to 64 KB, so a garbage size never
             // allocates more than 1 MB.
             var buffer = new byte[(int)size];
-            if (!ReadProcessMemory(process, envBlock, buffer, (nint)size, out var read) ||
-                (long)read == 0)
+            if (!ReadProcessMemory(process, envBlock, buffer, size, out var read) ||
+                read == 0)
             {
                 error = $"ReadProcessMemory {Marshal.GetLastWin32Error()}";
                 return false;

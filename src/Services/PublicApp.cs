@@ -68,7 +68,7 @@ namespace DeskProfiles.Services
             _lastTick = nowTick;
             _lastAwakeTick = awakeTick;
 
-            if (elapsed >= FreezeThresholdMs)
+            if (elapsed >= SuspendThresholdMs)
             {
                 // One second of the gap is kept as ordinary time between checks and the rest is
                 // treated as suspended. For example, a 65000 ms gap gives 64000 ms suspended.

@@ -16,7 +16,7 @@ public class SettingsService
     public bool SwitcherEnabled { get; set; }
 
     /// <summary>Modificateurs du raccourci (combinaison MOD_*), persistés.</summary>
-    public const uint DefaultSwitcherModifiers = 0x0003; // MOD_ALT | MOD_CONTROL
+    public const uint DefaultSwitcherModifiers = HotKeyService.MOD_ALT | HotKeyService.MOD_CONTROL;
     /// <summary>Touche du raccourci (code virtuel Windows). VK_OEM_3 = 0xC0.</summary>
     public const uint DefaultSwitcherVKey = 0xC0;
     public uint SwitcherModifiers { get; set; } = DefaultSwitcherModifiers;
@@ -66,7 +66,7 @@ public class SettingsService
             // Migration d'un ancien défaut (touche + accent grave, MOD incohérent 0x0002
             // et VK_OEM_3) vers Ctrl+Alt+accent grave. D'autres réglages personnalisés sont
             // respectés.
-            if (SwitcherModifiers == 0x0002 && SwitcherVKey == 0xC0)
+            if (SwitcherModifiers == HotKeyService.MOD_CONTROL && SwitcherVKey == 0xC0)
             {
                 SwitcherModifiers = DefaultSwitcherModifiers;
             }
