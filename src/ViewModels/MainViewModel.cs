@@ -214,8 +214,7 @@ public class MainViewModel : ObservableObject
         {
             foreach (var p in Profiles.Where(p => p.Profile.AutoLaunch && !p.IsRunning))
             {
-                LaunchFailure? failure;
-                if (!Launch(p, out failure) && failure != null)
+                if (!Launch(p, out var failure) && failure != null)
                     NotifyLaunchFailure(p, failure);
             }
         }
@@ -448,8 +447,8 @@ public class MainViewModel : ObservableObject
         {
             OrphanInstances.Add(new OrphanInfo
             {
-                ProcessId = d.Item1,
-                ChromiumDir = d.Item2 ?? pvm.Profile.ChromiumDir
+                ProcessId = d.Pid,
+                ChromiumDir = d.ChromiumDir ?? pvm.Profile.ChromiumDir
             });
         }
         RefreshStatusTexts();
@@ -752,10 +751,9 @@ public class MainViewModel : ObservableObject
                 warning: false);
 
             // Réouverture auto de l'instance que la mise à jour vient de fermer.
-            LaunchFailure? failure;
             // The update reopens the session whatever its AutoRestart setting. A deferral because
             // the app is still updating shows the milder "deferred" balloon.
-            if (!Launch(pvm, out failure) && failure != null)
+            if (!Launch(pvm, out var failure) && failure != null)
                 NotifyLaunchFailure(pvm, failure);
         });
     }
@@ -1178,7 +1176,7 @@ public class MainViewModel : ObservableObject
                     LimitStateChanged?.Invoke();
                 };
                 _watchdogTimer.Start();
-                // Setting _watchdogKillAt feeds ParallelLimitLimitDeadline, so the status panel
+                // Setting _watchdogKillAt feeds ParallelLimitDeadline, so the status panel
                 // shows this countdown even when no in-app countdown is running.
                 _watchdogKillAt = data.KillAt;
                 LimitStateChanged?.Invoke();

@@ -159,17 +159,17 @@ public sealed partial class AddProfilePage : Page
 
         // The grid uses two columns: the use button stretches in the first, and the delete button
         // keeps its natural width in the second.
-        var border = new Grid { ColumnSpacing = 6 };
-        border.ColumnDefinitions.Add(new ColumnDefinition
+        var row = new Grid { ColumnSpacing = 6 };
+        row.ColumnDefinitions.Add(new ColumnDefinition
             { Width = new GridLength(1, GridUnitType.Star) });
-        border.ColumnDefinitions.Add(new ColumnDefinition
+        row.ColumnDefinitions.Add(new ColumnDefinition
             { Width = GridLength.Auto });
         Grid.SetColumn(useBtn, 0);
         Grid.SetColumn(deleteBtn, 1);
-        border.Children.Add(useBtn);
-        border.Children.Add(deleteBtn);
+        row.Children.Add(useBtn);
+        row.Children.Add(deleteBtn);
 
-        return border;
+        return row;
     }
 
     private void OrphanDirUseBtn_Click(object sender, RoutedEventArgs e)
@@ -307,7 +307,7 @@ public sealed partial class AddProfilePage : Page
         }
 
         // The counter shows the trimmed length, so "  ab " displays 2/30.
-        CharCount.Text = $"{cleaned.Trim().Length}/30";
+        CharCount.Text = $"{cleaned.Trim().Length}/{ProfileNameValidator.MaxLength}";
 
         ValidateName(cleaned);
         UpdatePreview();
@@ -396,7 +396,7 @@ public sealed partial class AddProfilePage : Page
         // The modulo keeps the index within the preset arrays even if the stored index exceeds
         // their length.
         var (accentHex, cardHex) = ViewModels.ProfileViewModel.ColorPresets[_selectedColor % ViewModels.ProfileViewModel.ColorPresets.Length];
-        var icon                 = ViewModels.ProfileViewModel.IconPresets[_selectedIcon % ViewModels.ProfileViewModel.IconPresets.Length].Item1;
+        var icon                 = ViewModels.ProfileViewModel.IconPresets[_selectedIcon % ViewModels.ProfileViewModel.IconPresets.Length].Glyph;
 
         var accentBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(ParseHex(accentHex));
         var cardBrush   = new Microsoft.UI.Xaml.Media.SolidColorBrush(ParseHex(cardHex));

@@ -111,7 +111,7 @@ internal static class OnboardingFlow
         var nameBox = new TextBox
         {
             PlaceholderText = Loc.Get("ObNamePlaceholder"),
-            MaxLength = 30,
+            MaxLength = ProfileNameValidator.MaxLength,
         };
         var nameHint = Text(Loc.Get("ProfileNameHint"), secondary: true);
         nameHint.FontSize = 12;
@@ -182,19 +182,19 @@ internal static class OnboardingFlow
                 if (def.IsRunning) vm.Focus(def);
                 else if (!vm.Launch(def, out var defFailure)) DiagLog.Write($"assistant : compte principal non lancé ({defFailure?.Kind})");
             }
-            if (!second!.IsRunning && !vm.Launch(second, out var launchFailure2))
+            if (!second!.IsRunning && !vm.Launch(second, out var secondFailure))
             {
-                failText = launchFailure2 is { } lf2
-                    ? Loc.Get(MainViewModel.LaunchFailureMessageKey(lf2.Kind))
+                failText = secondFailure is { } lf
+                    ? Loc.Get(MainViewModel.LaunchFailureMessageKey(lf.Kind))
                     : null;
-                DiagLog.Write($"assistant : lancement de '{second.Name}' refusé ({launchFailure2?.Kind})");
+                DiagLog.Write($"assistant : lancement de '{second.Name}' refusé ({secondFailure?.Kind})");
                 Go(Step.LaunchFailed);
                 return;
             }
             if (def != null)
             {
-                var h = WindowNative.GetWindowHandle(App.Current.MainWindow);
-                vm.PlaceSideBySideAsync(def, second!, h);
+                var hwnd = WindowNative.GetWindowHandle(App.Current.MainWindow);
+                vm.PlaceSideBySideAsync(def, second!, hwnd);
             }
             // If the second profile already has a session, the waiting step is skipped.
             Go(vm.ProbeSignIn(second!) == SignInState.SignedIn ? Step.Done : Step.Waiting);
