@@ -89,10 +89,10 @@ internal static class ContactDialog
         var toggles = new ToggleButton[Categories.Length];
         for (int i = 0; i < Categories.Length; i++)
         {
-            var (id, lk, starterKey) = Categories[i];
+            var (id, labelKey, starterKey) = Categories[i];
             var tb = new ToggleButton
             {
-                Content = new TextBlock { Text = Loc.Get(lk), TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, FontSize = 12 },
+                Content = new TextBlock { Text = Loc.Get(labelKey), TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, FontSize = 12 },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Tag = id,
                 IsChecked = id == selected,
@@ -215,7 +215,7 @@ internal static class ContactDialog
         // ----- fallback (manuel) -----
         var fallback = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
         fallback.Children.Add(new TextBlock { Text = Loc.Get("ContactFailFallback"), TextWrapping = TextWrapping.Wrap, FontSize = 13 });
-        fallback.Children.Add(new TextBlock { Text = "support@contact.example", IsTextSelectionEnabled = true, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 14 });
+        fallback.Children.Add(new TextBlock { Text = ContactService.SupportAddress, IsTextSelectionEnabled = true, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 14 });
 
         var copyBtn = new Button { Content = Loc.Get("ContactCopyBtn") };
         var mailBtn = new Button { Content = Loc.Get("ContactMailtoBtn") };
@@ -269,7 +269,7 @@ internal static class ContactDialog
         // which is never clicked.
         if (selected == "idea") updateBar.Visibility = Visibility.Collapsed;
 
-        ContentDialog? dialog = new ContentDialog
+        var dialog = new ContentDialog
         {
             Title = Loc.Get("ContactTitle"),
             Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
@@ -319,7 +319,7 @@ internal static class ContactDialog
             settings.Save();
 
             sending = true;
-            dialog!.IsPrimaryButtonEnabled = false;
+            dialog.IsPrimaryButtonEnabled = false;
             dialog.PrimaryButtonText = Loc.Get("ContactSending");
             fallback.Visibility = Visibility.Collapsed;
             status.Severity = InfoBarSeverity.Informational;

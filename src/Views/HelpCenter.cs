@@ -256,7 +256,7 @@ static class HelpCenter
         // Read only after the new search, so it reflects what that search found.
         if (VM.AppFound)
         {
-            var log = new ContentDialog
+            var found = new ContentDialog
             {
                 Title = Loc.Get("FixLaunchFoundTitle"),
                 Content = Wrap(Loc.Get("FixLaunchFoundMsg")),
@@ -264,7 +264,7 @@ static class HelpCenter
                 CloseButtonText = Loc.Get("CloseBtn"),
                 DefaultButton = ContentDialogButton.Close,
             };
-            if (await ShowDialogAsync(log) == ContentDialogResult.Primary)
+            if (await ShowDialogAsync(found) == ContentDialogResult.Primary)
             {
                 await ContactDialog.ShowAsync("launch", null, true);
             }

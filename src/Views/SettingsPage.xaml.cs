@@ -547,7 +547,8 @@ public sealed partial class SettingsPage : Page
         bool win   = IsDown(VirtualKey.LeftWindows) || IsDown(VirtualKey.RightWindows);
         // The bits follow the Win32 MOD_* layout: Alt=1, Ctrl=2, Shift=4, Win=8. For example,
         // Ctrl+Shift+K gives 2|4 = 6 with VKey 75.
-        return (uint)((ctrl ? 2 : 0) | (shift ? 4 : 0) | (alt ? 1 : 0) | (win ? 8 : 0));
+        return (ctrl ? HotKeyService.MOD_CONTROL : 0) | (shift ? HotKeyService.MOD_SHIFT : 0)
+             | (alt ? HotKeyService.MOD_ALT : 0) | (win ? HotKeyService.MOD_WIN : 0);
     }
 
     private async void ExportBtn_Click(object sender, RoutedEventArgs e)

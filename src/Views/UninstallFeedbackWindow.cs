@@ -156,8 +156,7 @@ public sealed class UninstallFeedbackWindow : Window
         buttons.Children.Add(_send);
         root.Children.Add(buttons);
 
-        var scroller = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return scroller;
+        return new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private async void OnSend(object sender, RoutedEventArgs e)
